@@ -568,43 +568,56 @@ namespace Super_PPF
 			BinaryReader pbr = new BinaryReader(patch);
 			BinaryWriter mbw = new BinaryWriter(mod);
 
-			progress.Value = 0;
-			int start,end,cseg1,cseg2,cseg3;
+			try
+			{
+				progress.Value = 0;
+				int start,end,cseg1,cseg2,cseg3;
 
-			start = 0;
+				start = 0;
 			
-			//Get Part 1
-			map.Seek(352,SeekOrigin.Begin);
-			cseg1 = obr.ReadInt32();
-			map.Seek(344,SeekOrigin.Begin);
-			cseg2 = obr.ReadInt32();
+				//Get Part 1
+				map.Seek(352,SeekOrigin.Begin);
+				cseg1 = obr.ReadInt32();
+				map.Seek(344,SeekOrigin.Begin);
+				cseg2 = obr.ReadInt32();
 
-			map.Seek(16,SeekOrigin.Begin);
-			cseg3 = obr.ReadInt32();
+				map.Seek(16,SeekOrigin.Begin);
+				cseg3 = obr.ReadInt32();
 
-			end = (int)map.Length;
+				end = (int)map.Length;
 
-			// Patch data starts after the four length ints. Lengths 10, 0, 20, 5 give ranges
-			// 16-26, 26-26, 26-46 and 46-51.
-			int pstart = 16;
-			int pend = pstart + pbr.ReadInt32();
-			int pend2 = pend + pbr.ReadInt32();
-			int pend3 = pend2 + pbr.ReadInt32();
-			int pend4 = pend3 + pbr.ReadInt32();
+				// Patch data starts after the four length ints. Lengths 10, 0, 20, 5 give ranges
+				// 16-26, 26-26, 26-46 and 46-51.
+				int pstart = 16;
+				int pend = pstart + pbr.ReadInt32();
+				int pend2 = pend + pbr.ReadInt32();
+				int pend3 = pend2 + pbr.ReadInt32();
+				int pend4 = pend3 + pbr.ReadInt32();
 
-			progress.Maximum = pend4;
+				progress.Maximum = pend4;
 			
-			applyppf(ref obr,ref pbr,ref mbw,start,cseg1,pstart,pend);
-			progress.Value = pend;
+				applyppf(ref obr,ref pbr,ref mbw,start,cseg1,pstart,pend);
+				progress.Value = pend;
 
-			applyppf(ref obr,ref pbr,ref mbw,cseg1,cseg2,pend,pend2);
-			progress.Value = pend2;
+				applyppf(ref obr,ref pbr,ref mbw,cseg1,cseg2,pend,pend2);
+				progress.Value = pend2;
 
-			applyppf(ref obr,ref pbr,ref mbw,cseg2,cseg3,pend2,pend3);
-			progress.Value = pend3;
+				applyppf(ref obr,ref pbr,ref mbw,cseg2,cseg3,pend2,pend3);
+				progress.Value = pend3;
 			
-			applyppf(ref obr,ref pbr,ref mbw,cseg3,end,pend3,pend4);
-			progress.Value = pend4;
+				applyppf(ref obr,ref pbr,ref mbw,cseg3,end,pend3,pend4);
+				progress.Value = pend4;
+			}
+			catch
+			{
+				// Puts the map back from its copy when the patch does not fit it.
+				map.Close();
+				mod.Close();
+				patch.Close();
+				File.Copy(mapfile.Text + ".sppf.tmp",mapfile.Text,true);
+				File.Delete(mapfile.Text + ".sppf.tmp");
+				throw;
+			}
 			
 			map.Close();
 			mod.Close();
