@@ -352,77 +352,82 @@ namespace Super_PPF
 			BinaryReader pbr = new BinaryReader(patched);
 			BinaryWriter pbw = new BinaryWriter(mod);
 
-			progress.Value = 0;
+			try
+			{
+				progress.Value = 0;
 
-			int ostart,oend,pstart,pend,start,end;
+				int ostart,oend,pstart,pend,start,end;
 
-			ostart = 0;
-			pstart = 0;
+				ostart = 0;
+				pstart = 0;
 			
-			//Get Part 1
-			original.Seek(352,SeekOrigin.Begin);
-			patched.Seek(352,SeekOrigin.Begin);
-			// The header ints at 352, 344 and 16 must be nondecreasing in that order and within
-			// the file, or CheckRange throws when the segment is diffed.
-			oend = obr.ReadInt32();
-			pend = pbr.ReadInt32();
+				//Get Part 1
+				original.Seek(352,SeekOrigin.Begin);
+				patched.Seek(352,SeekOrigin.Begin);
+				// The header ints at 352, 344 and 16 must be nondecreasing in that order and within
+				// the file, or CheckRange throws when the segment is diffed.
+				oend = obr.ReadInt32();
+				pend = pbr.ReadInt32();
 			
-			original.Seek(344,SeekOrigin.Begin);
-			patched.Seek(344,SeekOrigin.Begin);
-			int opad1 = obr.ReadInt32();
-			int ppad1 = pbr.ReadInt32();
+				original.Seek(344,SeekOrigin.Begin);
+				patched.Seek(344,SeekOrigin.Begin);
+				int opad1 = obr.ReadInt32();
+				int ppad1 = pbr.ReadInt32();
 
-			original.Seek(16,SeekOrigin.Begin);
-			patched.Seek(16,SeekOrigin.Begin);
-			int start2 = obr.ReadInt32();
-			int end1 = pbr.ReadInt32();
+				original.Seek(16,SeekOrigin.Begin);
+				patched.Seek(16,SeekOrigin.Begin);
+				int start2 = obr.ReadInt32();
+				int end1 = pbr.ReadInt32();
 
-			int o1EOF = (int)original.Length;
-			int p1EOF = (int)patched.Length;
-			start = ostart;
+				int o1EOF = (int)original.Length;
+				int p1EOF = (int)patched.Length;
+				start = ostart;
 
-			end = o1EOF;
+				end = o1EOF;
 			
-			progress.Maximum = p1EOF;
+				progress.Maximum = p1EOF;
 
-			// Four placeholder lengths, one per segment, filled in after each segment's patch data
-			// is written.
-			pbw.Write((Int32)0);
-			pbw.Write((Int32)0);
-			pbw.Write((Int32)0);
-			pbw.Write((Int32)0);
+				// Four placeholder lengths, one per segment, filled in after each segment's patch data
+				// is written.
+				pbw.Write((Int32)0);
+				pbw.Write((Int32)0);
+				pbw.Write((Int32)0);
+				pbw.Write((Int32)0);
 
-			int epatch = makeppf(ref obr,ref pbr,ref pbw,start,oend,pstart,pend);
-			pbw.Seek(0,SeekOrigin.Begin);
-			pbw.Write((Int32)epatch);
-			pbw.Seek(0,SeekOrigin.End);
+				int epatch = makeppf(ref obr,ref pbr,ref pbw,start,oend,pstart,pend);
+				pbw.Seek(0,SeekOrigin.Begin);
+				pbw.Write((Int32)epatch);
+				pbw.Seek(0,SeekOrigin.End);
 			
-			progress.Value = pend;
+				progress.Value = pend;
 			
-			epatch = makeppf(ref obr,ref pbr,ref pbw,oend,opad1,pend,ppad1);
-			pbw.Seek(4,SeekOrigin.Begin);
-			pbw.Write((Int32)epatch);
-			pbw.Seek(0,SeekOrigin.End);
+				epatch = makeppf(ref obr,ref pbr,ref pbw,oend,opad1,pend,ppad1);
+				pbw.Seek(4,SeekOrigin.Begin);
+				pbw.Write((Int32)epatch);
+				pbw.Seek(0,SeekOrigin.End);
 
-			progress.Value = ppad1;
+				progress.Value = ppad1;
 
-			epatch = makeppf(ref obr,ref pbr,ref pbw,opad1,start2,ppad1,end1);
-			pbw.Seek(8,SeekOrigin.Begin);
-			pbw.Write((Int32)epatch);
-			pbw.Seek(0,SeekOrigin.End);
+				epatch = makeppf(ref obr,ref pbr,ref pbw,opad1,start2,ppad1,end1);
+				pbw.Seek(8,SeekOrigin.Begin);
+				pbw.Write((Int32)epatch);
+				pbw.Seek(0,SeekOrigin.End);
 			
-			progress.Value = end1;
+				progress.Value = end1;
 
-			epatch = makeppf(ref obr,ref pbr,ref pbw,start2,end,end1,p1EOF);
-			pbw.Seek(12,SeekOrigin.Begin);
-			pbw.Write((Int32)epatch);
-			pbw.Seek(0,SeekOrigin.End);
+				epatch = makeppf(ref obr,ref pbr,ref pbw,start2,end,end1,p1EOF);
+				pbw.Seek(12,SeekOrigin.Begin);
+				pbw.Write((Int32)epatch);
+				pbw.Seek(0,SeekOrigin.End);
 			
-			progress.Value = p1EOF;
-			
-			original.Close();
-			patched.Close();
-			mod.Close();
+				progress.Value = p1EOF;
+			}
+			finally
+			{
+				original.Close();
+				patched.Close();
+				mod.Close();
+			}
 
 			MessageBox.Show("done");
 		}
