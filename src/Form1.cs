@@ -389,35 +389,35 @@ namespace Super_PPF
 
 				// Four placeholder lengths, one per segment, filled in after each segment's patch data
 				// is written.
-				pbw.Write((Int32)0);
-				pbw.Write((Int32)0);
-				pbw.Write((Int32)0);
-				pbw.Write((Int32)0);
+				pbw.Write(0);
+				pbw.Write(0);
+				pbw.Write(0);
+				pbw.Write(0);
 
 				int epatch = makeppf(ref obr,ref pbr,ref pbw,start,oend,pstart,pend);
 				pbw.Seek(0,SeekOrigin.Begin);
-				pbw.Write((Int32)epatch);
+				pbw.Write(epatch);
 				pbw.Seek(0,SeekOrigin.End);
 			
 				progress.Value = pend;
 			
 				epatch = makeppf(ref obr,ref pbr,ref pbw,oend,opad1,pend,ppad1);
 				pbw.Seek(4,SeekOrigin.Begin);
-				pbw.Write((Int32)epatch);
+				pbw.Write(epatch);
 				pbw.Seek(0,SeekOrigin.End);
 
 				progress.Value = ppad1;
 
 				epatch = makeppf(ref obr,ref pbr,ref pbw,opad1,start2,ppad1,end1);
 				pbw.Seek(8,SeekOrigin.Begin);
-				pbw.Write((Int32)epatch);
+				pbw.Write(epatch);
 				pbw.Seek(0,SeekOrigin.End);
 			
 				progress.Value = end1;
 
 				epatch = makeppf(ref obr,ref pbr,ref pbw,start2,end,end1,p1EOF);
 				pbw.Seek(12,SeekOrigin.Begin);
-				pbw.Write((Int32)epatch);
+				pbw.Write(epatch);
 				pbw.Seek(0,SeekOrigin.End);
 			
 				progress.Value = p1EOF;
