@@ -356,7 +356,7 @@ namespace Super_PPF
 			{
 				progress.Value = 0;
 
-				int ostart,oend,pstart,pend,start,end;
+				int ostart,oend,pstart,pend;
 
 				ostart = 0;
 				pstart = 0;
@@ -381,9 +381,6 @@ namespace Super_PPF
 
 				int o1EOF = (int)original.Length;
 				int p1EOF = (int)patched.Length;
-				start = ostart;
-
-				end = o1EOF;
 			
 				progress.Maximum = p1EOF;
 
@@ -394,7 +391,7 @@ namespace Super_PPF
 				pbw.Write(0);
 				pbw.Write(0);
 
-				int epatch = makeppf(ref obr,ref pbr,ref pbw,start,oend,pstart,pend);
+				int epatch = makeppf(ref obr,ref pbr,ref pbw,ostart,oend,pstart,pend);
 				pbw.Seek(0,SeekOrigin.Begin);
 				pbw.Write(epatch);
 				pbw.Seek(0,SeekOrigin.End);
@@ -415,7 +412,7 @@ namespace Super_PPF
 			
 				progress.Value = end1;
 
-				epatch = makeppf(ref obr,ref pbr,ref pbw,start2,end,end1,p1EOF);
+				epatch = makeppf(ref obr,ref pbr,ref pbw,start2,o1EOF,end1,p1EOF);
 				pbw.Seek(12,SeekOrigin.Begin);
 				pbw.Write(epatch);
 				pbw.Seek(0,SeekOrigin.End);
@@ -462,8 +459,7 @@ namespace Super_PPF
 
 			int sctr = 0;
 			int spos = 0;
-			int i,la,com;
-			int delta;
+			int i,com;
 			
 			if (odelta <= pdelta)
 				 com = odelta;
@@ -538,18 +534,15 @@ namespace Super_PPF
 			// odelta.
 			if (pdelta > com)
 			{
-				la = odelta;
-				bw.Write(la);
-				delta = pdelta-odelta;
-				bw.Write(delta);
+				bw.Write(odelta);
+				bw.Write(pdelta-odelta);
 				split = new byte[pdelta-odelta];
 				split = pbrr.ReadBytes(pdelta-odelta);
 				bw.Write(split);
 			}
 			else if (odelta > com)
 			{
-				la = pdelta;
-				bw.Write(la);
+				bw.Write(pdelta);
 				// Length -1 tells applyppf to cut the segment at this offset.
 				bw.Write(-1);
 			}
