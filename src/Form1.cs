@@ -442,13 +442,11 @@ namespace Super_PPF
 			int odelta = oend-ostart;
 			int pdelta = pend-pstart;
 
-			byte[] split = new byte[odelta];
 			obr.BaseStream.Seek(ostart,SeekOrigin.Begin);
-			split = obr.ReadBytes(odelta);
+			byte[] split = obr.ReadBytes(odelta);
 			MemoryStream omstream = new MemoryStream(split);
 			BinaryReader obrr = new BinaryReader(omstream);
 
-			split = new byte[pdelta];
 			pbr.BaseStream.Seek(pstart,SeekOrigin.Begin);
 			split = pbr.ReadBytes(pdelta);
 			MemoryStream pmstream = new MemoryStream(split);
@@ -536,7 +534,6 @@ namespace Super_PPF
 			{
 				bw.Write(odelta);
 				bw.Write(pdelta-odelta);
-				split = new byte[pdelta-odelta];
 				split = pbrr.ReadBytes(pdelta-odelta);
 				bw.Write(split);
 			}
@@ -644,9 +641,7 @@ namespace Super_PPF
 
 			obr.BaseStream.Seek(ostart,SeekOrigin.Begin);
 			int odelta = oend-ostart;
-			byte[] split = new byte[odelta];
-
-			split = obr.ReadBytes(odelta);
+			byte[] split = obr.ReadBytes(odelta);
 			MemoryStream mstream = new MemoryStream();
 			BinaryWriter mstreamw = new BinaryWriter(mstream);
 
@@ -660,7 +655,6 @@ namespace Super_PPF
 			}
 			else
 			{				
-				split = new byte[pend-pstart];
 				pbr.BaseStream.Seek(pstart,SeekOrigin.Begin);
 				split = pbr.ReadBytes(pend-pstart);
 				MemoryStream mpstream = new MemoryStream(split);
@@ -690,7 +684,6 @@ namespace Super_PPF
 					if (delta < 0 || delta > (pend-pstart) - i)
 						throw new InvalidDataException("Patch length lies outside the segment.");
 
-					split = new byte[delta];
 					split = pstreamr.ReadBytes(delta);
 					mstreamw.Write(split);
 					i += delta;
