@@ -371,13 +371,13 @@ namespace Super_PPF
 			
 				original.Seek(344,SeekOrigin.Begin);
 				patched.Seek(344,SeekOrigin.Begin);
-				int opad1 = obr.ReadInt32();
-				int ppad1 = pbr.ReadInt32();
+				int oseg2 = obr.ReadInt32();
+				int pseg2 = pbr.ReadInt32();
 
 				original.Seek(16,SeekOrigin.Begin);
 				patched.Seek(16,SeekOrigin.Begin);
-				int start2 = obr.ReadInt32();
-				int end1 = pbr.ReadInt32();
+				int oseg3 = obr.ReadInt32();
+				int pseg3 = pbr.ReadInt32();
 
 				int o1EOF = (int)original.Length;
 				int p1EOF = (int)patched.Length;
@@ -398,21 +398,21 @@ namespace Super_PPF
 			
 				progress.Value = pend;
 			
-				epatch = makeppf(ref obr,ref pbr,ref pbw,oend,opad1,pend,ppad1);
+				epatch = makeppf(ref obr,ref pbr,ref pbw,oend,oseg2,pend,pseg2);
 				pbw.Seek(4,SeekOrigin.Begin);
 				pbw.Write(epatch);
 				pbw.Seek(0,SeekOrigin.End);
 
-				progress.Value = ppad1;
+				progress.Value = pseg2;
 
-				epatch = makeppf(ref obr,ref pbr,ref pbw,opad1,start2,ppad1,end1);
+				epatch = makeppf(ref obr,ref pbr,ref pbw,oseg2,oseg3,pseg2,pseg3);
 				pbw.Seek(8,SeekOrigin.Begin);
 				pbw.Write(epatch);
 				pbw.Seek(0,SeekOrigin.End);
 			
-				progress.Value = end1;
+				progress.Value = pseg3;
 
-				epatch = makeppf(ref obr,ref pbr,ref pbw,start2,o1EOF,end1,p1EOF);
+				epatch = makeppf(ref obr,ref pbr,ref pbw,oseg3,o1EOF,pseg3,p1EOF);
 				pbw.Seek(12,SeekOrigin.Begin);
 				pbw.Write(epatch);
 				pbw.Seek(0,SeekOrigin.End);
