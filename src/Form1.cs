@@ -478,7 +478,6 @@ namespace Super_PPF
 					int delPOS1 = obrr.ReadInt32();
 					int delPOS2 = pbrr.ReadInt32();
 
-					/*Fix for bad redundant check bug*/
 					omstream.Seek(-4,SeekOrigin.Current);
 					pmstream.Seek(-4,SeekOrigin.Current);
 	
@@ -492,7 +491,6 @@ namespace Super_PPF
 						continue;
 					}
 					}
-					/*Changes end here*/
 					mstream.Seek(spos,SeekOrigin.Begin);
 					// Back-fills the run length into the slot reserved when the run began.
 					bw.Write(sctr);
